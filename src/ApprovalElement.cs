@@ -10,7 +10,6 @@ namespace Talneren.Approval.Bpm
 	using BPMSoft.Core.Factories;
 	using Talneren.Approval;
 	using Talneren.Approval.Bpm.Workflow;
-	using Talneren.Calendar.BpmSoft;
 
 	/// <summary>
 	/// One node of an approval route, stored as a row in SmrApprovalPath.

@@ -4,7 +4,7 @@ using System.Data;
 using BPMSoft.Core;
 using BPMSoft.Core.DB;
 using Newtonsoft.Json;
-using Talneren.Approval.Constants;
+using static Talneren.Approval.Bpm.Constants;
 using Column = BPMSoft.Core.DB.Column;
 
 namespace Talneren.Approval.Bpm {
@@ -215,11 +215,11 @@ namespace Talneren.Approval.Bpm {
 				.Set("ApprovalElementId", Column.Parameter(pair.Key))
 				.Where("ApprovalElementId").IsEqual(Column.Parameter(pair.Value))
 					.Execute();
-				// The TempId reset depends on IsNotEqual with pair.Value, so each pass clears
-				// TempId on every other row of the document.
+				// Only the copy just relinked has its TempId cleared, so the next cycle's copy does
+				// not take this cycle's tasks.
 				new Update(_userConnection, "SmrApprovalPath")
 					.Set("TempId", Column.Const(null))
-					.Where("TempId").IsNotEqual(Column.Parameter(pair.Value))
+					.Where("TempId").IsEqual(Column.Parameter(pair.Value))
 					.And("DocumentId").IsEqual(Column.Parameter(doc.Id))
 					.Execute();
 			}

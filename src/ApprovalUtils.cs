@@ -5,6 +5,7 @@ namespace Talneren.Approval.Bpm
 	using BPMSoft.Core;
 	using BPMSoft.Core.Entities;
 	using BPMSoft.Core.DB;
+	using Talneren.Approval.Impl;
 
 	/// <summary>
 	/// Static helpers called on activity save: they route a finished approval task to the engine

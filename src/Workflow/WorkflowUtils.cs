@@ -12,7 +12,7 @@ namespace Talneren.Approval.Bpm.Workflow
 	using BPMSoft.Nui.ServiceModel.Extensions;
 
 	using Newtonsoft.Json;
-	using Talneren.Approval.Bpm.Constants;
+	using static Talneren.Approval.Bpm.Constants;
 
 	using BPMSoft.Common.Json;
 

@@ -14,8 +14,8 @@ namespace Talneren.Approval.Bpm.Workflow
     {
         private Dictionary<string, (List<string> incoming, List<string> outgoing)> _connectionMap;
         private void ValidateStopBlocks(
-    Constants.Workflow workflow,
-    Dictionary<string, Constants.ValidationResult> blockValidations)
+    Workflow workflow,
+    Dictionary<string, ValidationResult> blockValidations)
         {
             // Block types are compared as exact, case-sensitive strings.
             var stopBlocks = workflow.Blocks.Where(b => b.Type == "stop");
@@ -52,9 +52,9 @@ namespace Talneren.Approval.Bpm.Workflow
             }
         }
 
-        public Constants.ValidationResponse Validate(Constants.Workflow workflow)
+        public ValidationResponse Validate(Workflow workflow)
         {
-            var response = new Constants.ValidationResponse();
+            var response = new ValidationResponse();
 
             if (workflow == null)
             {
@@ -63,7 +63,7 @@ namespace Talneren.Approval.Bpm.Workflow
             }
 
             // Инициализация результатов валидации для каждого блока
-            var blockValidations = new Dictionary<string, Constants.ValidationResult>();
+            var blockValidations = new Dictionary<string, ValidationResult>();
             InitializeBlockValidations(workflow, blockValidations);
 
             // Построение карты соединений
@@ -101,7 +101,7 @@ namespace Talneren.Approval.Bpm.Workflow
         /// <summary>
         /// Treats an empty Id or Name the same as a missing one.
         /// </summary>
-        public List<Constants.ValidationError> ValidateBlock(Constants.Block block)
+        public List<Constants.ValidationError> ValidateBlock(Block block)
         {
             var errors = new List<Constants.ValidationError>();
 
@@ -111,7 +111,7 @@ namespace Talneren.Approval.Bpm.Workflow
             return errors;
         }
 
-        public bool ValidateConnection(Constants.Workflow workflow, Constants.Connection connection)
+        public bool ValidateConnection(Workflow workflow, Connection connection)
         {
             if (connection == null) return false;
 
@@ -131,11 +131,11 @@ namespace Talneren.Approval.Bpm.Workflow
         /// id without checking first. With duplicate ids the last block wins, and the errors of all
         /// those blocks land in one result. A null id throws.
         /// </summary>
-        private void InitializeBlockValidations(Constants.Workflow workflow, Dictionary<string, Constants.ValidationResult> blockValidations)
+        private void InitializeBlockValidations(Workflow workflow, Dictionary<string, ValidationResult> blockValidations)
         {
             foreach (var block in workflow.Blocks)
             {
-                blockValidations[block.Id] = new Constants.ValidationResult
+                blockValidations[block.Id] = new ValidationResult
                 {
                     BlockId = block.Id,
                     BlockName = block.Name,
@@ -148,7 +148,7 @@ namespace Talneren.Approval.Bpm.Workflow
         /// Rebuilt on every Validate call. The connectivity, start, event and cycle checks read
         /// _connectionMap, so this must run before them.
         /// </summary>
-        private void BuildConnectionMap(Constants.Workflow workflow)
+        private void BuildConnectionMap(Workflow workflow)
         {
             _connectionMap = new Dictionary<string, (List<string>, List<string>)>();
 
@@ -168,7 +168,7 @@ namespace Talneren.Approval.Bpm.Workflow
             }
         }
 
-        private void ValidateBlocksConnectivity(Constants.Workflow workflow, Dictionary<string, Constants.ValidationResult> blockValidations)
+        private void ValidateBlocksConnectivity(Workflow workflow, Dictionary<string, ValidationResult> blockValidations)
         {
             foreach (var block in workflow.Blocks)
             {
@@ -183,7 +183,7 @@ namespace Talneren.Approval.Bpm.Workflow
         /// Returns true when there is a problem: no "start" block, or a start block with no
         /// outgoing links. Only the first block of type "start" is checked.
         /// </summary>
-        private bool ValidateStartBlock(Constants.Workflow workflow)
+        private bool ValidateStartBlock(Workflow workflow)
         {
             var startBlock = workflow.Blocks.FirstOrDefault(b => b.Type == "start");
             
@@ -202,7 +202,7 @@ namespace Talneren.Approval.Bpm.Workflow
             return false; // Стартовый блок найден и имеет исходящие связи
         }
 
-        private void ValidateTaskBlocks(Constants.Workflow workflow, Dictionary<string, Constants.ValidationResult> blockValidations)
+        private void ValidateTaskBlocks(Workflow workflow, Dictionary<string, ValidationResult> blockValidations)
         {
             var taskBlocks = workflow.Blocks.Where(b => b.Type == "task");
 
@@ -223,7 +223,7 @@ namespace Talneren.Approval.Bpm.Workflow
             }
         }
 
-        private void ValidateProcessBlocks(Constants.Workflow workflow, Dictionary<string, Constants.ValidationResult> blockValidations)
+        private void ValidateProcessBlocks(Workflow workflow, Dictionary<string, ValidationResult> blockValidations)
         {
             var processBlocks = workflow.Blocks.Where(b => b.Type == "process");
 
@@ -239,7 +239,7 @@ namespace Talneren.Approval.Bpm.Workflow
             }
         }
 
-        private void ValidateEventBlocks(Constants.Workflow workflow, Dictionary<string, Constants.ValidationResult> blockValidations)
+        private void ValidateEventBlocks(Workflow workflow, Dictionary<string, ValidationResult> blockValidations)
         {
             var eventBlocks = workflow.Blocks.Where(b => b.Type == "event");
 
@@ -254,7 +254,7 @@ namespace Talneren.Approval.Bpm.Workflow
             }
         }
 
-        private void ValidateElement(Constants.Element element, Constants.ValidationResult validation)
+        private void ValidateElement(Element element, ValidationResult validation)
         {
             if (string.IsNullOrEmpty(element.Id))
             {
@@ -274,7 +274,7 @@ namespace Talneren.Approval.Bpm.Workflow
             }
         }
 
-        private void ValidateProcessElement(Constants.ProcessElement element, Constants.ValidationResult validation)
+        private void ValidateProcessElement(ProcessElement element, ValidationResult validation)
         {
             if (string.IsNullOrEmpty(element.Id))
             {
@@ -287,7 +287,7 @@ namespace Talneren.Approval.Bpm.Workflow
             }
         }
 
-        private void ValidateElementIndexes(List<Constants.Element> elements, Constants.ValidationResult validation)
+        private void ValidateElementIndexes(List<Element> elements, ValidationResult validation)
         {
             var indexes = elements.Select(e => e.Index).OrderBy(i => i).ToList();
             var expectedIndexes = Enumerable.Range(0, elements.Count).ToList();
@@ -298,7 +298,7 @@ namespace Talneren.Approval.Bpm.Workflow
             }
         }
 
-        private bool HasCycles(Constants.Workflow workflow)
+        private bool HasCycles(Workflow workflow)
         {
             var visited = new HashSet<string>();
             var recursionStack = new HashSet<string>();
@@ -319,7 +319,7 @@ namespace Talneren.Approval.Bpm.Workflow
         /// self-link a→a is caught on the first step. Recursion depth grows with the longest chain
         /// of links.
         /// </summary>
-        private bool HasCyclesRecursive(Constants.Workflow workflow, string blockId, HashSet<string> visited, HashSet<string> recursionStack)
+        private bool HasCyclesRecursive(Workflow workflow, string blockId, HashSet<string> visited, HashSet<string> recursionStack)
         {
             if (recursionStack.Contains(blockId))
                 return true;
@@ -346,7 +346,7 @@ namespace Talneren.Approval.Bpm.Workflow
 
         private bool IsValidConnectionType(string type)
         {
-            return type == "neutral" ||
+            return type == "positive" ||
                    type == "negative" ||
                    type == "neutral";
         }

@@ -1,0 +1,10 @@
+namespace Talneren.Approval
+{
+	public enum DocumentStatus
+	{
+		Draft,
+		InApproving,
+		NeedWork,
+		Approved
+	}
+}

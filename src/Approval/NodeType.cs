@@ -1,0 +1,10 @@
+namespace Talneren.Approval
+{
+	public enum NodeType
+	{
+		Start,
+		Element,
+		Logical,
+		End
+	}
+}
