@@ -150,7 +150,7 @@ namespace BPMSoft.Core.DB
 				return value is byte[] bytes ? new Guid(bytes) : Guid.Parse(value.ToString());
 			}
 			if (type == typeof(bool)) {
-				return value is string text ? text == "1" || bool.Parse(text) : System.Convert.ToInt64(value) != 0;
+				return value is string text ? text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) : System.Convert.ToInt64(value) != 0;
 			}
 			if (type == typeof(DateTime)) {
 				return DateTime.Parse(value.ToString(), CultureInfo.InvariantCulture);
