@@ -32,9 +32,9 @@ namespace Talneren.Approval.Bpm.Tests
 			Execute(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql")));
 		}
 
-		public UserConnection Connect(Guid contactId)
+		public UserConnection Connect(Guid contactId, string culture = "en-US")
 		{
-			var userConnection = new UserConnection(_file, contactId, new CultureInfo("en-US"));
+			var userConnection = new UserConnection(_file, contactId, new CultureInfo(culture));
 			_connections.Add(userConnection);
 			return userConnection;
 		}
