@@ -304,7 +304,11 @@ namespace Talneren.Approval.Bpm.Tests
 
 			var invalid = TestDatabase.Route(TestDatabase.Step("", _boris, 0));
 			TestDatabase.SaveRoute(_owner, _document, invalid);
-			var error = Assert.Throws<InvalidOperationException>(() => new WorkflowManager(_owner, _document).StartWorkflow());
+			var manager = new WorkflowManager(_owner, _document);
+			Assert.True(manager.ValidateWorkflow().HasErrors);
+			Assert.Empty(manager.ValidateBlock("task"));
+			Assert.Throws<ArgumentException>(() => manager.ValidateBlock("nowhere"));
+			var error = Assert.Throws<InvalidOperationException>(() => manager.StartWorkflow());
 			Assert.Contains("Блок Task:", error.Message);
 			Assert.Contains("Не указано имя элемента.", error.Message);
 		}
