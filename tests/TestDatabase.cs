@@ -46,16 +46,7 @@ namespace Talneren.Approval.Bpm.Tests
 			}
 		}
 
-		public T Scalar<T>(string sql, params object[] values)
-		{
-			using (var command = Command(sql, values)) {
-				object value = command.ExecuteScalar();
-				if (value == null || value is DBNull) {
-					return default;
-				}
-				return typeof(T) == typeof(Guid) ? (T)(object)Guid.Parse((string)value) : (T)Convert.ChangeType(value, typeof(T));
-			}
-		}
+		public T Scalar<T>(string sql, params object[] values) => Column<T>(sql, values).FirstOrDefault();
 
 		public List<T> Column<T>(string sql, params object[] values)
 		{

@@ -83,7 +83,7 @@ namespace Talneren.Approval.Impl
 			element.Save();
 			_socialUtils.AddMessage(GetResultMessage(element.Status, detailedResult), _document, activity.Owner.Id);
 			if (isApproved) {
-				GoOn(element, false, detailedResult);
+				GoOn(element);
 				return;
 			}
 			var parallelElements = GetParallelElements(element);
@@ -132,7 +132,7 @@ namespace Talneren.Approval.Impl
 		/// Goes on from a finished element. A join waits while any element joined there is in work,
 		/// and ends the route rejected if any of them was rejected.
 		/// </summary>
-		private void GoOn(IApprovalElement element, bool isProcess, string detailedResult)
+		private void GoOn(IApprovalElement element)
 		{
 			foreach (var transition in element.Outputs) {
 				var next = transition.To;
@@ -147,7 +147,7 @@ namespace Talneren.Approval.Impl
 						continue;
 					}
 				}
-				Run(next, isProcess, element);
+				Run(next, false, element);
 			}
 		}
 
