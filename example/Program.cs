@@ -62,6 +62,14 @@ try {
 			break;
 		case "edit-step":
 			new WorkflowManager(userConnection, documentId).CommitElementChanges(args[6], args[7], args[4], args[5]);
+			// The route form's save of the step's live row.
+			var step = (Update)new Update(userConnection, "SmrApprovalPath")
+				.Set(args[6], Column.Parameter(args[7]))
+				.Where("DocumentId").IsEqual(Column.Parameter(documentId))
+				.And("BlockId").IsEqual(Column.Parameter(args[4]))
+				.And("ElementId").IsEqual(Column.Parameter(args[5]))
+				.And("IsHistory").IsEqual(Column.Parameter(false));
+			step.Execute();
 			break;
 		case "complete":
 			break;
