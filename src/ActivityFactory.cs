@@ -104,10 +104,11 @@ namespace Talneren.Approval.Bpm
                     {
                         result.Add(CreateRouteActivity(element, contact, isProcess, parent.PrimaryColumnValue));
                     }
-                    // The parent's due date is taken from the latest member due date. With an
-                    // empty group, FirstOrDefault returns null and the next line throws.
+                    // The parent's due date is taken from the latest member due date. An empty
+                    // group leaves the parent without one.
                     var latestActivity = result.OrderByDescending(activity => activity.GetColumnValue("DueDate")).FirstOrDefault();
-                    parent.SetColumnValue("DueDate", latestActivity.GetTypedColumnValue<DateTime>("DueDate"));
+                    if (latestActivity != null)
+                        parent.SetColumnValue("DueDate", latestActivity.GetTypedColumnValue<DateTime>("DueDate"));
                     parent.Save(false, true);
                 }
                 else
@@ -201,16 +202,17 @@ namespace Talneren.Approval.Bpm
             var activity = new Activity(Guid.NewGuid(), _document, new Contact(newContactId), "", "", element);
 
             // Follows the deputy chain: if the deputy is also absent, their deputy is used, and so
-            // on. ownerDeputy ends as the last non-empty link, or Guid.Empty when the owner is
-            // present. Two contacts that deputise for each other make this loop forever.
+            // on. ownerDeputy ends as the last non-empty link before the chain ends or comes back to
+            // a contact already on it, or Guid.Empty when the owner is present.
             var deputyId = GetDeputy(newContactId, DateTime.UtcNow);
+            var chain = new HashSet<Guid> { newContactId, deputyId };
             Guid ownerDeputy;
             do
             {
                 ownerDeputy = deputyId;
                 deputyId = GetDeputy(deputyId, DateTime.UtcNow);
             }
-            while (deputyId != Guid.Empty);
+            while (deputyId != Guid.Empty && chain.Add(deputyId));
             deputyId = ownerDeputy;
 
             Guid activityCategoryId;
@@ -299,13 +301,14 @@ namespace Talneren.Approval.Bpm
 			// Same deputy-chain walk as in CreateParentActivity, checked against the current UTC
 			// time.
 			var deputyId = GetDeputy(newContactId, DateTime.UtcNow);
+            var chain = new HashSet<Guid> { newContactId, deputyId };
             Guid ownerDeputy;
             do
             {
                 ownerDeputy = deputyId;
                 deputyId = GetDeputy(deputyId, DateTime.UtcNow);
             }
-            while (deputyId != Guid.Empty);
+            while (deputyId != Guid.Empty && chain.Add(deputyId));
             deputyId = ownerDeputy;
 
             Guid activityCategoryId;
@@ -390,15 +393,14 @@ namespace Talneren.Approval.Bpm
 
 			if (deputyId != Guid.Empty)
 			{
-				// The start time uses the deputy's calendar, but the due time below is computed on
-				// the original owner's calendar.
+				// The start and due times use the deputy's calendar.
 				var startTime = GetStartTime(deputyId);
                 
                 newActivity.SetColumnValue("StartDate", startTime);
 
 				// Item1 is the elapsed hours from start to due, including nights and days off.
 				// Item2 is the working hours put into DurationInWorkHours.
-				var dueTimes = GetAdditionalTime(newContactId, element.Duration, startTime, element.Days);
+				var dueTimes = GetAdditionalTime(deputyId, element.Duration, startTime, element.Days);
 
 				newActivity.SetColumnValue("DueDate", startTime.AddHours(dueTimes.Item1));
 				newActivity.SetColumnValue("DurationInWorkHours", dueTimes.Item2);

@@ -271,9 +271,7 @@ namespace Talneren.Approval.Bpm {
 			selectQuery.BuildParametersAsValue = true;
 			var activitiesId = new List<Guid>();
 			var timeOffset = _userConnection.CurrentUser.GetTimeZoneOffset();
-			// Only the Milliseconds component of the offset is added, which is 0 to 999, so whole
-			// hours and minutes of the zone offset are not applied.
-			var currentTime = DateTime.Now.ToUniversalTime().AddMilliseconds(timeOffset.Milliseconds);
+			var currentTime = DateTime.Now.ToUniversalTime().AddMilliseconds(timeOffset.TotalMilliseconds);
 			// All ids are read first and the updates come after, so no update runs while the
 			// reader is still open.
 			using (DBExecutor dbExecutor = _userConnection.EnsureDBConnection()) {
@@ -350,7 +348,7 @@ namespace Talneren.Approval.Bpm {
 					.And("Id").IsNotEqual(Column.Parameter(activityId));
 			selectQuery.BuildParametersAsValue = true;
 			var timeOffset = _userConnection.CurrentUser.GetTimeZoneOffset();
-			var currentTime = DateTime.Now.ToUniversalTime().AddMilliseconds(timeOffset.Milliseconds);
+			var currentTime = DateTime.Now.ToUniversalTime().AddMilliseconds(timeOffset.TotalMilliseconds);
 			var activitiesId = new List<Guid>();
 			using (DBExecutor dbExecutor = _userConnection.EnsureDBConnection()) {
 				using (var reader = selectQuery.ExecuteReader(dbExecutor)) {

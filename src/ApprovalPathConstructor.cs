@@ -42,6 +42,7 @@ namespace Talneren.Approval.Bpm {
 		/// "NoLeaders". The role name is put in Source so the caller can show which role failed.
 		/// </summary>
 		public INode GetStartNode() {
+			_approvalElements.Clear();
 			var dtos = LoadApprovalPathInDocument();
 			foreach (var dto in dtos) {
 				if (dto.RoleId != Guid.Empty) {
@@ -147,8 +148,8 @@ namespace Talneren.Approval.Bpm {
 				firstInGroup.BlockId,
 				firstInGroup.ElementId
 			);
-			// This uses the indexer, so rebuilding overwrites earlier entries by Id instead of
-			// throwing on a duplicate.
+			// This uses the indexer, so an entry with the same Id is overwritten instead of throwing
+			// on a duplicate.
 			_approvalElements[firstInGroup.Id] = element;
 			return element;
 		}

@@ -87,6 +87,8 @@ namespace Talneren.Approval.Bpm.Tests
 
 			Assert.Equal(new[] { Constants.ActivityStatus.Canceled, Constants.ActivityStatus.Canceled },
 				_db.Column<Guid>("SELECT StatusId FROM Activity WHERE Id IN (@p0, @p1)", firstTask, secondTask));
+			Assert.InRange(_db.Scalar<DateTime>("SELECT CompletionTime FROM Activity WHERE Id = @p0", secondTask),
+				DateTime.Now.AddMinutes(-1), DateTime.Now);
 			Assert.Equal(new[] { Constants.ApprovalStatus.NotStarted, Constants.ApprovalStatus.NotStarted },
 				_db.Column<Guid>("SELECT StatusId FROM SmrApprovalPath WHERE DocumentId = @p0", _documentId));
 		}

@@ -2,6 +2,7 @@ namespace Talneren.Approval.Bpm.Tests
 {
 	using System;
 	using System.Linq;
+	using System.Threading.Tasks;
 	using BPMSoft.Core;
 	using Newtonsoft.Json;
 	using Talneren.Approval.Bpm.Workflow;
@@ -45,7 +46,8 @@ namespace Talneren.Approval.Bpm.Tests
 		Workflow HistoryRoute() => JsonConvert.DeserializeObject<Workflow>(_db.Scalar<string>(
 			"SELECT Config FROM SmrApprovalPathV2 WHERE DocumentId = @p0 AND IsHistory = 1 ORDER BY Iteration DESC LIMIT 1", _document));
 
-		Guid RouteState() => _db.Scalar<Guid>("SELECT SmrDocumentStateId FROM SmrApprovalProgress WHERE SmrDocumentId = @p0", _document);
+		Guid RouteState(Guid? documentId = null) =>
+			_db.Scalar<Guid>("SELECT SmrDocumentStateId FROM SmrApprovalProgress WHERE SmrDocumentId = @p0", documentId ?? _document);
 
 		int OpenTasks() => _db.Scalar<int>("SELECT COUNT(*) FROM Activity WHERE DocumentId = @p0 AND StatusId = @p1",
 			_document, Constants.ActivityStatus.NotStarted);
@@ -163,6 +165,14 @@ namespace Talneren.Approval.Bpm.Tests
 			Answer(_vera, Constants.ActivityResult.Approved);
 			Assert.Equal(Constants.ActivityResult.NotApproved, _db.Scalar<Guid>("SELECT ResultId FROM Activity WHERE Id = @p0", parent));
 			Assert.Equal(Constants.DocumentState.NeedWork, _db.DocumentState(_document));
+
+			var empty = TestDatabase.Step("nobody", AddGroup(), 0, "SysAdminUnit");
+			empty.WaitAllGroup = true;
+			var second = _db.AddDocument(_anna, "D-2");
+			TestDatabase.SaveRoute(_owner, second, TestDatabase.Route(empty));
+			new WorkflowManager(_owner, second).StartWorkflow();
+			Assert.Equal(Constants.DocumentState.Approving, _db.DocumentState(second));
+			Assert.Equal(1, _db.Scalar<int>("SELECT COUNT(*) FROM Activity WHERE DocumentId = @p0", second));
 		}
 
 		[Fact]
@@ -174,6 +184,8 @@ namespace Talneren.Approval.Bpm.Tests
 			Answer(_boris, Constants.ActivityResult.Approved);
 
 			Assert.Equal(Constants.ActivityStatus.Canceled, _db.Scalar<Guid>("SELECT StatusId FROM Activity WHERE Id = @p0", veraTask));
+			Assert.InRange(_db.Scalar<DateTime>("SELECT CompletionTime FROM Activity WHERE Id = @p0", veraTask),
+				DateTime.Now.AddMinutes(-1), DateTime.Now);
 			Assert.Equal(_boris, _db.Scalar<Guid>("SELECT ContactId FROM SmrApprovalPath WHERE ElementId = 'lawyers'"));
 			Assert.Equal(Constants.DocumentState.Approved, _db.DocumentState(_document));
 		}
@@ -199,7 +211,7 @@ namespace Talneren.Approval.Bpm.Tests
 		}
 
 		[Fact]
-		public void AbsentApproversTaskGoesToTheDeputy()
+		public async Task AbsentApproversTaskGoesToTheDeputy()
 		{
 			var calendar = _db.AddCalendar(Enum.GetValues<DayOfWeek>(), ("00:00", "23:59"));
 			_db.Execute("UPDATE Contact SET CalendarId = @p0 WHERE Id = @p1", calendar, _boris);
@@ -212,6 +224,15 @@ namespace Talneren.Approval.Bpm.Tests
 			Assert.Equal(_boris, _db.Scalar<Guid>("SELECT SubstitutedId FROM Activity WHERE Id = @p0", task));
 			Answer(_vera, Constants.ActivityResult.Approved);
 			Assert.Equal(Constants.DocumentState.Approved, _db.DocumentState(_document));
+
+			var veraCalendar = _db.AddCalendar(Enum.GetValues<DayOfWeek>(), ("00:00", "23:59"));
+			_db.Execute("UPDATE Contact SET CalendarId = @p0 WHERE Id = @p1", veraCalendar, _vera);
+			_db.Execute("INSERT INTO SmrAbsence (CalendarId, DeputyId, StartDate, EndDate) VALUES (@p0, @p1, @p2, @p3)",
+				veraCalendar, _boris, DateTime.UtcNow.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss"), DateTime.UtcNow.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss"));
+			var second = _db.AddDocument(_anna, "D-2");
+			TestDatabase.SaveRoute(_owner, second, TestDatabase.Route(TestDatabase.Step("boris", _boris, 0)));
+			await Task.Run(() => new WorkflowManager(_owner, second).StartWorkflow()).WaitAsync(TimeSpan.FromMinutes(1));
+			Assert.Equal(_boris, _db.Scalar<Guid>("SELECT SubstitutedId FROM Activity WHERE Id = @p0", _db.OpenTask(second, _vera)));
 		}
 
 		[Fact]
@@ -247,6 +268,19 @@ namespace Talneren.Approval.Bpm.Tests
 			Assert.Equal(Talneren.Approval.Bpm.Workflow.Constants.RouteState.InProgress, RouteState());
 			Answer(_boris, Constants.ActivityResult.Approved);
 			Assert.Equal(Constants.DocumentState.Approved, _db.DocumentState(_document));
+
+			var other = _db.AddDocument(_anna, "D-2");
+			TestDatabase.SaveRoute(_owner, other, ProcessRoute(true));
+			new WorkflowManager(_owner, other).StartWorkflow();
+			new WorkflowManager(_owner, other).HandleBlockCompletion(false);
+			var stopped = new WorkflowUtils(_owner, other).LoadWorkflow();
+			Assert.True(stopped.Blocks.Single(b => b.Id == "sign").IsStop);
+			stopped.Blocks.Add(new Block { Id = "rejected", Name = "Rejected", Type = "stop", Enabled = true, Result = "negative" });
+			stopped.Connections.Add(new Connection { Id = "c3", From = "sign", To = "rejected", Type = "negative", Enabled = true });
+			new WorkflowUtils(_owner, other).SaveWorkflow(stopped);
+			new WorkflowManager(_owner, other).ContinueWorkflow();
+			Assert.Equal(Talneren.Approval.Bpm.Workflow.Constants.RouteState.Ended, RouteState(other));
+			Assert.False(new WorkflowUtils(_owner, other).LoadWorkflow().Blocks.Single(b => b.Id == "sign").IsPassed);
 		}
 
 		static Workflow ProcessRoute(bool isNeedToWait) => new Workflow {

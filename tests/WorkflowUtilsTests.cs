@@ -4,6 +4,7 @@ namespace Talneren.Approval.Bpm.Tests
 	using System.Linq;
 	using BPMSoft.Core;
 	using Talneren.Approval.Bpm.Workflow;
+	using Constants = Talneren.Approval.Bpm.Constants;
 
 	public sealed class WorkflowUtilsTests : IDisposable
 	{
@@ -31,6 +32,8 @@ namespace Talneren.Approval.Bpm.Tests
 			var changed = new WorkflowUtils(_userConnection, document).LoadWorkflow();
 			var steps = changed.Blocks.Single(b => b.Id == "task").Parameters.Elements;
 			steps.Single(e => e.Id == "boris").Duration = 16;
+			steps.Single(e => e.Id == "boris").MemberId = _vera.ToString();
+			steps.Single(e => e.Id == "boris").Status = Constants.ApprovalStatus.Postponed.ToString();
 			steps.RemoveAll(e => e.Id == "vera");
 			var gleb = TestDatabase.Step("gleb", _db.AddContact("Gleb"), 1);
 			gleb.BpmId = Guid.NewGuid();
@@ -40,6 +43,8 @@ namespace Talneren.Approval.Bpm.Tests
 			Assert.Equal(new[] { "boris", "gleb" }, _db.Column<string>(
 				"SELECT ElementId FROM SmrApprovalPath WHERE DocumentId = @p0 AND IsHistory = 0 ORDER BY \"Index\"", document));
 			Assert.Equal(16, _db.Scalar<int>("SELECT Duration FROM SmrApprovalPath WHERE ElementId = 'boris'"));
+			Assert.Equal(_vera, _db.Scalar<Guid>("SELECT ContactId FROM SmrApprovalPath WHERE ElementId = 'boris'"));
+			Assert.Equal(Constants.ApprovalStatus.Postponed, _db.Scalar<Guid>("SELECT StatusId FROM SmrApprovalPath WHERE ElementId = 'boris'"));
 			Assert.Equal(gleb.BpmId, _db.Scalar<Guid>("SELECT Id FROM SmrApprovalPath WHERE ElementId = 'gleb'"));
 			Assert.Equal(16, new WorkflowUtils(_userConnection, document).LoadWorkflow().Blocks[1].Parameters.Elements[0].Duration);
 		}
@@ -65,6 +70,8 @@ namespace Talneren.Approval.Bpm.Tests
 
 			Assert.Equal("approved", NextBlock("D-1"));
 			Assert.Equal("rejected", NextBlock("D-2"));
+			workflow.Blocks.Single(b => b.Id == "approved").Enabled = false;
+			Assert.Equal("rejected", NextBlock("D-1"));
 		}
 	}
 }

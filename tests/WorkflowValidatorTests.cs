@@ -31,6 +31,9 @@ namespace Talneren.Approval.Bpm.Tests
 			var isolated = Validate(w => w.Blocks.Add(new Block { Id = "lonely", Name = "Lonely", Type = "stop", Result = "positive" }));
 			Assert.Equal(new[] { ValidationError.Isolated }, BlockErrors(isolated, "lonely"));
 
+			var dangling = Validate(w => w.Connections.Add(new Connection { Id = "lost", From = "task", To = "nowhere", Type = "neutral" }));
+			Assert.Equal(new[] { ValidationError.Isolated }, BlockErrors(dangling, "task"));
+
 			var noSteps = Validate(w => w.Blocks[1].Parameters.Elements.Clear());
 			Assert.Equal(new[] { ValidationError.NoElements }, BlockErrors(noSteps, "task"));
 

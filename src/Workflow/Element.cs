@@ -25,8 +25,8 @@ namespace Talneren.Approval.Bpm.Workflow
 		[JsonProperty("duration")]
 		public int Duration { get; set; }
 		/// <summary>
-		/// Edited through the "Days" column, where unparsable text is silently ignored and the old
-		/// value kept.
+		/// Edited through the "Days" column, where text that does not parse as an integer is
+		/// rejected.
 		/// </summary>
 		[JsonProperty("days")]
 		public int Days { get; set; }

@@ -207,9 +207,10 @@ namespace Talneren.Approval.Bpm.Workflow
 							ApproveDocument(nextBlockPair.Block.Result == Constants.BlockResult.Positive);
 							_workflow.Blocks.First(b => b.Id == nextBlockPair.Block.Id).IsPassed = true;
 							SetBlockActive(nextBlockPair.Block.Id, false);
-							// Unlike the other stop branches, the route state is not set to Ended
-							// here.
 							_workflowUtils.SaveWorkflowToHistory(_workflow);
+							_workflowUtils.SetRouteState(Constants.RouteState.Ended);
+							_workflowUtils.UnlockWorkflow(_workflow);
+							SaveChanges();
 							return;
 						}
 
@@ -433,6 +434,8 @@ namespace Talneren.Approval.Bpm.Workflow
 				case "Days":
 					if (int.TryParse(columnValue, out var days))
 						element.Days = days;
+					else
+						throw new ArgumentException("Invalid days value");
 					break;
 				case "TypeId":
 					element.ApprovalType = columnValue;

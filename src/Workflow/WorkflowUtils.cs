@@ -71,7 +71,12 @@ namespace Talneren.Approval.Bpm.Workflow
 					.Set("Duration", Column.Parameter(element.Duration))
 					.Set("Days", Column.Parameter(element.Days))
 					.Set("TypeId", Column.Parameter(Guid.Parse(element.ApprovalType)))
-					.Set("Index", Column.Parameter(element.Index));
+					.Set("Index", Column.Parameter(element.Index))
+					.Set("StatusId", Column.Parameter(Guid.Parse(element.Status)));
+				if (Guid.Parse(element.ApprovalType) == (Guid)ActivityType.Task && element.ActivityName != "")
+				{
+					update.Set("Title", Column.Parameter(element.ActivityName));
+				}
 				// Null flags are left out so the stored values are kept rather than overwritten
 				// with null.
 				if (element.WaitAll != null)
@@ -81,6 +86,18 @@ namespace Talneren.Approval.Bpm.Workflow
 				if (element.WaitAllGroup != null)
 				{
 					update.Set("WaitAllGroupMembers", Column.Parameter(element.WaitAllGroup));
+				}
+				switch (element.Type)
+				{
+					case "Contact":
+						update.Set("ContactId", Column.Parameter(Guid.Parse(element.MemberId)));
+						break;
+					case "SysAdminUnit":
+						update.Set("GroupId", Column.Parameter(Guid.Parse(element.MemberId)));
+						break;
+					case "SmrRole":
+						update.Set("RoleId", Column.Parameter(Guid.Parse(element.MemberId)));
+						break;
 				}
 				update.Where("Id").IsEqual(Column.Parameter(element.BpmId))
 					.Execute();
@@ -216,6 +233,7 @@ namespace Talneren.Approval.Bpm.Workflow
 				   oldElement.OrderNumber == newElement.OrderNumber &&
 				   oldElement.ApprovalType == newElement.ApprovalType &&
 				   oldElement.Status == newElement.Status &&
+				   oldElement.ActivityName == newElement.ActivityName &&
 				   oldElement.BpmId == newElement.BpmId;
 		}
 
@@ -412,11 +430,11 @@ namespace Talneren.Approval.Bpm.Workflow
 				relevantConnections.AddRange(FilterConnectionsByDocumentFilters(matchingConnections)); // #FUL-15622
 
 				// Если подходящих нет, добавляем neutral соединения
-				if (!relevantConnections.Any())
+				if (!relevantConnections.Any(c => _blockLookup[c.To].Enabled))
 				{
 					// Neutral connections are used only when no positive or negative connection of
-					// the matching kind survives the document filters. Any result other than
-					// "positive" is treated as "negative" above.
+					// the matching kind survives the document filters and leads to an enabled block.
+					// Any result other than "positive" is treated as "negative" above.
 					var neutralConnections = outgoingConnections.Where(c => c.Type == "neutral");
 					relevantConnections.AddRange(FilterConnectionsByDocumentFilters(neutralConnections)); // #FUL-15622
 				}
@@ -427,9 +445,7 @@ namespace Talneren.Approval.Bpm.Workflow
 				relevantConnections.AddRange(FilterConnectionsByDocumentFilters(outgoingConnections)); // #FUL-15622
 			}
 
-			// Disabled target blocks are dropped only after the neutral fallback has been decided.
-			// A block whose matching connections all lead to disabled blocks therefore returns
-			// nothing rather than its neutral routes. The indexer throws if a connection points to
+			// Disabled target blocks are dropped here. The indexer throws if a connection points to
 			// a block id that is not in the lookup.
 			return relevantConnections.Select(c => new BlockConnectionPair
 			{

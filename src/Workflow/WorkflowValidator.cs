@@ -58,7 +58,7 @@ namespace Talneren.Approval.Bpm.Workflow
 
             if (workflow == null)
             {
-                response.GlobalErrors.Add(Constants.GlobalValidationError.Cycled);
+                response.GlobalErrors.Add(Constants.GlobalValidationError.NoStartConnection);
                 return response;
             }
 
@@ -172,7 +172,9 @@ namespace Talneren.Approval.Bpm.Workflow
         {
             foreach (var block in workflow.Blocks)
             {
-                if (!_connectionMap.ContainsKey(block.Id) || (!_connectionMap[block.Id].incoming.Any() && !_connectionMap[block.Id].outgoing.Any()))
+                // A link to an id that no block has is recorded under the Isolated code as well.
+                if (!_connectionMap.ContainsKey(block.Id) || (!_connectionMap[block.Id].incoming.Any() && !_connectionMap[block.Id].outgoing.Any())
+                    || _connectionMap[block.Id].outgoing.Any(to => !_connectionMap.ContainsKey(to)))
                 {
                     blockValidations[block.Id].Errors.Add(Constants.ValidationError.Isolated);
                 }
@@ -330,11 +332,10 @@ namespace Talneren.Approval.Bpm.Workflow
             visited.Add(blockId);
             recursionStack.Add(blockId);
 
-            // Throws KeyNotFoundException if a link points to an id that no block has, because the
-            // map only has entries for block ids.
+            // A link to an id that no block has leads nowhere; the connectivity check reports it.
             var outgoingConnections = _connectionMap[blockId].outgoing;
 
-            foreach (var connection in outgoingConnections)
+            foreach (var connection in outgoingConnections.Where(_connectionMap.ContainsKey))
             {
                 if (HasCyclesRecursive(workflow, connection, visited, recursionStack))
                     return true;
