@@ -515,7 +515,7 @@ namespace Talneren.Approval.Bpm
             double workingAmount = 0; // Количество рабочего времени
             // Same query as GetCalendarId but without the no-lock hint.
             Guid calendarId = GetCalendarIdForContact(_userConnection, contactId);
-            if (calendarId == Guid.Empty) { return ((double)days * 24 + (double)elementDuration, (double)days * 24 + (double)elementDuration); }
+            if (calendarId == Guid.Empty) { return ((double)days * 24 + elementDuration, (double)days * 24 + elementDuration); }
             else
             {
                 CalendarStorage calendarStorage = new CalendarStorage(_userConnection);
@@ -644,7 +644,7 @@ namespace Talneren.Approval.Bpm
                                         if (days > 0 && elementDuration == 0)
                                         {
                                             var endTime = startResolvedDateInterval.Add(startResolvedTimeInterval);
-                                            return ((endTime - startTime).TotalHours, workingAmount); ;
+                                            return ((endTime - startTime).TotalHours, workingAmount);
                                             
                                         }
                                     }
@@ -660,7 +660,7 @@ namespace Talneren.Approval.Bpm
                                     if (days > 0 && elementDuration == 0)
                                     {
                                         var endTime = startResolvedDateInterval.Add(startResolvedTimeInterval);
-                                        return ((endTime - startTime).TotalHours, workingAmount); ;
+                                        return ((endTime - startTime).TotalHours, workingAmount);
                                     }
                                 }
                             }

@@ -261,7 +261,7 @@ namespace Talneren.Approval.Bpm
             query.Parameters.Add(new QueryParameter("StartingUnitId", null));
             query.Parameters.Add(new QueryParameter("MaxDepth", null));
 
-            query.Parameters.Add(new QueryParameter("FolderId", (object)parentRoleId));
+            query.Parameters.Add(new QueryParameter("FolderId", parentRoleId));
 
             query.InitializeParameters();
 

@@ -55,10 +55,10 @@ namespace Talneren.Approval.Bpm {
 		/// ExecuteScalar returns Guid.Empty when no row matches, which is read here as "not found".
 		/// </summary>
 		private bool IsParentRecordExist(Guid parentRecordId) {
-			var guid = ((Select)new Select(_userConnection)
+			var guid = new Select(_userConnection)
 				.Column("Id")
 				.From("SmrApprovalPath")
-					.Where("Id").IsEqual(Column.Parameter(parentRecordId))).ExecuteScalar<Guid>();
+					.Where("Id").IsEqual(Column.Parameter(parentRecordId)).ExecuteScalar<Guid>();
 			return guid != Guid.Empty;
 		}
 
@@ -69,10 +69,10 @@ namespace Talneren.Approval.Bpm {
 		/// </summary>
 		private int CreateProcessParentRecord(int cycle, IDocument doc, Guid parentRecordId) {
 			if (IsParentRecordExist(parentRecordId)) {
-				var existingRecordCycle = ((Select)new Select(_userConnection)
+				var existingRecordCycle = new Select(_userConnection)
 					.Column("Cycle")
 					.From("SmrApprovalPath")
-						.Where("Id").IsEqual(Column.Parameter(parentRecordId))).ExecuteScalar<int>();
+						.Where("Id").IsEqual(Column.Parameter(parentRecordId)).ExecuteScalar<int>();
 				return existingRecordCycle;
 			}
 

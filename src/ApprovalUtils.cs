@@ -144,7 +144,7 @@ namespace Talneren.Approval.Bpm
 		/// <returns>Есть неположительно согласованные.</returns>
 		public static bool HasNotApproved(UserConnection uc, Guid parentId) {
 			// Есть отрицательно согласованные.
-			int statesCount = (new Select(uc)
+			int statesCount = new Select(uc)
 				.Column(Func.Count("Activity", "Id"))
 				.From("Activity")
 				.Where("Activity", "ParentId").IsEqual(Column.Parameter(parentId))
@@ -154,7 +154,7 @@ namespace Talneren.Approval.Bpm
 						Constants.ActivityResult.NotFamiliarized,
 						Constants.ActivityResult.Canceled,
 						Constants.ActivityResult.NotSigned)
-				) as Select)
+				)
 				.ExecuteScalar<int>();
 
 			// Counts sibling tasks under parentId whose result is any of the four negative
@@ -171,7 +171,7 @@ namespace Talneren.Approval.Bpm
 		/// <returns>Есть незавершенные.</returns>
 		public static bool HasNotCompleted(UserConnection uc, Guid parentId) {
 			// Количество не завершенных активностей
-			int statesCount = (new Select(uc)
+			int statesCount = new Select(uc)
 				.Column(Func.Count("Id"))
 				.From("Activity")
 				.Where("ParentId").IsEqual(Column.Parameter(parentId))
@@ -179,7 +179,7 @@ namespace Talneren.Approval.Bpm
 					Column.Parameters(
 						Constants.ActivityStatus.InWork,
 						Constants.ActivityStatus.NotStarted)
-				) as Select)
+				)
 				.ExecuteScalar<int>();
 
 			// Only InWork and NotStarted count as open; completed or canceled siblings do not hold

@@ -221,8 +221,7 @@ namespace Talneren.Approval.Bpm
 			if (_templateId != Guid.Empty) {
 				Query query = new Update(_userConnection, "Document")
 					.Set("TemplatePathId", Column.Parameter(templateId))
-					.Where("Id").IsEqual(Column.Parameter(Id))
-						as Update;
+					.Where("Id").IsEqual(Column.Parameter(Id));
 				query.Execute();
 			}
 		}

@@ -89,8 +89,7 @@ namespace Talneren.Approval.Bpm
 		public void UpdateDocumentState(Guid documentId, Guid stateId) {
 			Query query = new Update(_userConnection, "Document")
 				.Set("StateId", Column.Parameter(stateId))
-				.Where("Id").IsEqual(Column.Parameter(documentId))
-					as Update;
+				.Where("Id").IsEqual(Column.Parameter(documentId));
 			query.Execute();
 		}
 
@@ -135,8 +134,7 @@ namespace Talneren.Approval.Bpm
 		public void UpdateIsApprovedColumn(Guid documentId, bool isApproved) {
 			Query query = new Update(_userConnection, "Document")
 				.Set("IsApproved", Column.Parameter(isApproved))
-				.Where("Id").IsEqual(Column.Parameter(documentId))
-					as Update;
+				.Where("Id").IsEqual(Column.Parameter(documentId));
 			query.Execute();
 		}
 
@@ -237,8 +235,7 @@ namespace Talneren.Approval.Bpm
 		public void UpdateDocumentDate(Guid documentId, DateTime date) {
 			Query query = new Update(_userConnection, "Document")
 				.Set("Date", Column.Parameter(date))
-				.Where("Id").IsEqual(Column.Parameter(documentId))
-					as Update;
+				.Where("Id").IsEqual(Column.Parameter(documentId));
 			query.Execute();
 		}
 
@@ -250,8 +247,7 @@ namespace Talneren.Approval.Bpm
 		public void UpdateDocumentTemplateName(Guid documentId, string templateName) {
 			Query query = new Update(_userConnection, "Document")
 				.Set("TemplateName", Column.Parameter(templateName))
-				.Where("Id").IsEqual(Column.Parameter(documentId))
-					as Update;
+				.Where("Id").IsEqual(Column.Parameter(documentId));
 			query.Execute();
 		}
 	}

@@ -154,7 +154,7 @@ namespace Talneren.Approval.Bpm.Workflow
 							.Where("DocumentId")
 							.IsEqual(Column.Parameter(_documentId))
 						.And("ResultId")
-							.IsEqual(Column.Parameter(Talneren.Approval.Bpm.Constants.ActivityResult.Canceled)) as Select;
+							.IsEqual(Column.Parameter(Talneren.Approval.Bpm.Constants.ActivityResult.Canceled));
 					List<Guid> guids = new List<Guid>();
 					// Ids are read fully before deleting so the reader is closed before the delete
 					// queries run.
@@ -162,13 +162,13 @@ namespace Talneren.Approval.Bpm.Workflow
 						using (var dr = select.ExecuteReader(dBExecutor)) {
 							while (dr.Read()) {
 								int idIndex = dr.GetOrdinal("Id");
-								guids.Add((Guid)dr.GetGuid(idIndex));
+								guids.Add(dr.GetGuid(idIndex));
 							}
 						}
 					}
 					foreach (var guid in guids)
 					{
-						Query queryDel = (Query)new Delete(_userConnection).From("Reminding")
+						Query queryDel = new Delete(_userConnection).From("Reminding")
 						.Where("SubjectId").IsEqual(Column.Parameter(guid));
 						queryDel.Execute();
 					}

@@ -73,7 +73,7 @@ namespace Talneren.Approval.Bpm.Workflow
 					.Set("TypeId", Column.Parameter(Guid.Parse(element.ApprovalType)))
 					.Set("Index", Column.Parameter(element.Index))
 					.Set("StatusId", Column.Parameter(Guid.Parse(element.Status)));
-				if (Guid.Parse(element.ApprovalType) == (Guid)ActivityType.Task && element.ActivityName != "")
+				if (Guid.Parse(element.ApprovalType) == ActivityType.Task && element.ActivityName != "")
 				{
 					update.Set("Title", Column.Parameter(element.ActivityName));
 				}
@@ -122,7 +122,7 @@ namespace Talneren.Approval.Bpm.Workflow
 					.Set("ElementId", Column.Parameter(element.Id));
 				// Category and title apply only to the task approval type. Other types ignore
 				// these fields.
-				if (Guid.Parse(element.ApprovalType) == (Guid)ActivityType.Task)
+				if (Guid.Parse(element.ApprovalType) == ActivityType.Task)
 				{
 					if (element.ActivityCategory != null)
 					{
@@ -282,12 +282,12 @@ namespace Talneren.Approval.Bpm.Workflow
 		{
 			// Assumes at most one non-history row per document. If there are several, only the one
 			// ExecuteScalar returns is updated.
-			Guid savedId = (new Select(_userConnection)
+			Guid savedId = new Select(_userConnection)
 				.Column("Id")
 				.From("SmrApprovalPathV2")
 				.Where("DocumentId").IsEqual(Column.Parameter(_documentId))
 				.And("IsHistory").IsEqual(Column.Parameter(false))
-				as Select).ExecuteScalar<Guid>();
+				.ExecuteScalar<Guid>();
 
 			// Guid.Empty means no current config exists yet, so a new row is inserted instead of
 			// updated.
@@ -478,11 +478,11 @@ namespace Talneren.Approval.Bpm.Workflow
 		/// <returns>Имя контакта.</returns>
 		public string GetContactName(Guid entityId)
 		{
-			return (new Select(_userConnection)
+			return new Select(_userConnection)
 				.Column("Name")
 				.From("Contact")
 				.Where("Id").IsEqual(Column.Parameter(entityId))
-				as Select).ExecuteScalar<string>();
+				.ExecuteScalar<string>();
 		}
 
 		/// <summary>
@@ -594,7 +594,7 @@ namespace Talneren.Approval.Bpm.Workflow
 						.Set("DocumentId", Column.Parameter(_documentId))
 						.Set("BlockId", Column.Parameter(blockId))
 						.Set("ElementId", Column.Parameter(element.Id));
-					if (Guid.Parse(element.ApprovalType) == (Guid)ActivityType.Task)
+					if (Guid.Parse(element.ApprovalType) == ActivityType.Task)
 					{
 						if (element.ActivityCategory != null)
 						{
@@ -683,12 +683,12 @@ namespace Talneren.Approval.Bpm.Workflow
 
 			// Iterations grow per document. With history rows 1 and 2 the new row gets 3, and the
 			// first archived version is meant to get 1.
-			int maxIteration = (new Select(_userConnection)
+			int maxIteration = new Select(_userConnection)
 				.From("SmrApprovalPathV2")
 				.Column(Func.Max("Iteration"))
 				.Where("DocumentId").IsEqual(Column.Parameter(_documentId))
 				.And("IsHistory").IsEqual(Column.Parameter(true))
-				as Select).ExecuteScalar<int>();
+				.ExecuteScalar<int>();
 
 			new Insert(_userConnection)
 				.Into("SmrApprovalPathV2")
@@ -701,12 +701,12 @@ namespace Talneren.Approval.Bpm.Workflow
 
 		public string LoadStringWorkflow()
 		{
-			return (new Select(_userConnection)
+			return new Select(_userConnection)
 				.Column("Config")
 				.From("SmrApprovalPathV2")
 				.Where("DocumentId").IsEqual(Column.Parameter(_documentId))
 				.And("IsHistory").IsEqual(Column.Parameter(false))
-				as Select).ExecuteScalar<string>();
+				.ExecuteScalar<string>();
 		}
 
 		private void InitializeLookups(Workflow workflow)
