@@ -373,13 +373,6 @@ namespace Talneren.Approval.Bpm
 			newActivity.SetColumnValue("ShowInScheduler", true);
 			newActivity.SetColumnValue("RemindToOwner", true);
 			newActivity.SetColumnValue("Title", title);
-			// summaryDuration is computed but not read later; due times come from
-			// GetAdditionalTime.
-			int summaryDuration = element.Duration;
-			if (element.Days > 0)
-			{ 
-				summaryDuration += GetHoursByDays(element.Days);
-			}
 			if (_document.TemplateId != Guid.Empty)
 			{
 				newActivity.SetColumnValue("TemplatePathId", _document.TemplateId);

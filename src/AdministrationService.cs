@@ -117,7 +117,6 @@ namespace Talneren.Approval.Bpm
                     .Where("ParentRoleId").In(subSelect)
                     .And("SysAdminUnitTypeValue").IsEqual(Column.Parameter((int)SysAdminUnitType.Manager))
                 as Select;
-            string sqlText = select.GetSqlText();
 
             using (DBExecutor dbExecutor = _userConnection.EnsureDBConnection())
             {

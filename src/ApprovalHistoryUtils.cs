@@ -183,8 +183,6 @@ namespace Talneren.Approval.Bpm {
 			selectQuery.Where("DocumentId").IsEqual(Column.Const(doc.Id))
 			.And("IsHistory").IsEqual(Column.Const(false))
 			.And("StatusId").IsNotEqual(Column.Const(Constants.ApprovalStatus.NotStarted));
-			// tempId is never used after this point.
-			var tempId = Guid.NewGuid();
 			var insertSelect = new InsertSelect(_userConnection)
 				.Into("SmrApprovalPath")
 					.Set("ParentId", "ContactId", "GroupId", "Index", "Cycle", "Duration", "FactDate", "Deadline", "TypeId", "DocumentId", "Comment", "StatusId", "IsTemplateRoute", "IsHistory", "SmrIsProcessElement", "SmrProcessUId", "TempId")

@@ -24,7 +24,6 @@ namespace Talneren.Approval.Bpm.Workflow
 		private readonly WorkflowValidator _validator;
 		private readonly DocumentUtils _documentUtils;
 		private Workflow _workflow;
-		private string _workflowString;
 
 		public WorkflowManager(UserConnection userConnection, Guid documentId)
 		{
@@ -403,7 +402,6 @@ namespace Talneren.Approval.Bpm.Workflow
 		/// </summary>
 		private void LoadWorkflow() {
 			_workflow = _workflowUtils.LoadWorkflow();
-			_workflowString = _workflowUtils.LoadStringWorkflow();
 			if (_workflow != null) {
 				var validationResponse = _validator.Validate(_workflow);
 				if (!validationResponse.HasErrors)

@@ -182,9 +182,6 @@ namespace Talneren.Approval.Bpm.Workflow
 		/// </summary>
 		public void FindDifferences(Block newBlock, Block oldBlock)
 		{
-			Workflow oldWorkflow = LoadWorkflow();
-			var changedElements = new List<Element>();
-
 			// If either block has no element list, nothing is synced to SmrApprovalPath.
 			if (newBlock?.Parameters?.Elements == null || oldBlock?.Parameters?.Elements == null)
 			{
