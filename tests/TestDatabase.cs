@@ -18,8 +18,8 @@ namespace Talneren.Approval.Bpm.Tests
 	/// </summary>
 	public sealed class TestDatabase : IDisposable
 	{
-		public static readonly string NotStartedStep = "f5bc4f35-1de4-4469-9dfc-92edc830f2c5";
-		public static readonly string ApprovalType = "30b16f92-17ae-4e7d-ad91-af7c112d7fe0";
+		public static readonly string NotStartedStep = Constants.ApprovalStatus.NotStarted.ToString();
+		public static readonly string ApprovalType = Constants.ElementType.Approval.ToString();
 
 		readonly string _file = Path.Combine(Path.GetTempPath(), "approval-" + Guid.NewGuid() + ".db");
 		readonly List<UserConnection> _connections = new List<UserConnection>();

@@ -329,7 +329,7 @@ namespace Talneren.Approval.Bpm.Workflow
 						// Fresh BpmIds make the reset route map to new SmrApprovalPath rows
 						// instead of the rows of the previous pass.
 						element.BpmId = Guid.NewGuid();
-						element.Status = "f5bc4f35-1de4-4469-9dfc-92edc830f2c5"; // Статус ожидает запуска
+						element.Status = ApprovalStatus.NotStarted.ToString(); // Статус ожидает запуска
                     }
 				}
 				block.Enabled = true; // FUL-15183
