@@ -8,14 +8,14 @@ namespace Talneren.Approval.Bpm
         /// Arguments are stored unchecked; result defaults to an empty string and element to null
         /// when omitted.
         /// </summary>
-        public Activity(Guid id, IDocument document, IContact owner, string temp, string result = "", IApprovalElement element = null)
+        public Activity(Guid id, IDocument document, IContact owner, string templateName, string result = "", IApprovalElement element = null)
         {
             Id = id;
             this.ApprovalElement = element;
             this.Document = document;
             Result = result;
             Owner = owner;
-            TemplateName = temp;
+            TemplateName = templateName;
         }
 
         public Guid Id { get; }

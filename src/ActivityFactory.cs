@@ -196,7 +196,7 @@ namespace Talneren.Approval.Bpm
             update.Execute();
         }
 
-        private Entity CreateParentActivity(IApprovalElement element, Guid? contactId = null, bool isProcces = false)
+        private Entity CreateParentActivity(IApprovalElement element, Guid? contactId = null, bool isProcess = false)
         {
             Guid newContactId = (contactId == null) ? element.Contact.Id : contactId.Value;
             var activity = new Activity(Guid.NewGuid(), _document, new Contact(newContactId), "", "", element);
@@ -282,7 +282,7 @@ namespace Talneren.Approval.Bpm
                 newActivity.SetColumnValue("AccountId", _document.Account.Id);
             // In process mode the entity is returned unsaved, and the caller decides whether to
             // persist it.
-            if (!isProcces)
+            if (!isProcess)
                 newActivity.Save(false, true);
 
             return newActivity;
@@ -293,7 +293,7 @@ namespace Talneren.Approval.Bpm
         /// the contact is absent, the activity goes to the end of the deputy chain, and the
         /// original contact is recorded as Substituted.
         /// </summary>
-        private Entity CreateRouteActivity(IApprovalElement element, Guid? contactId = null, bool isProcces = false, Guid? parentId = null)
+        private Entity CreateRouteActivity(IApprovalElement element, Guid? contactId = null, bool isProcess = false, Guid? parentId = null)
         {
             Guid newContactId = (contactId == null)? element.Contact.Id : contactId.Value;
             var activity = new Activity(Guid.NewGuid(), _document, new Contact(newContactId), "", "", element);
@@ -426,7 +426,7 @@ namespace Talneren.Approval.Bpm
 			}
 			if (_document.Account != null)
 				newActivity.SetColumnValue("AccountId", _document.Account.Id);
-			if (!isProcces)
+			if (!isProcess)
 				newActivity.Save(false, true);
 
 			return newActivity;
@@ -529,11 +529,11 @@ namespace Talneren.Approval.Bpm
                 // hours are added to the elapsed total.
                 if (startDayIntervals != null && startDayIntervals.Count == 1 && !startDayIntervals[0].isWorkingTime)
                 {
-                    bool changeIteractor = false;
+                    bool isWorkDayFound = false;
                     var tempDate = startResolvedDateInterval;
                     var tempDayOfWeek = activeDayOfWeek;
                     // Never ends if every day ahead is an off-day or a rest weekday.
-                    while (!changeIteractor)
+                    while (!isWorkDayFound)
                     {
                         tempDate = tempDate.AddDays(1);
                         tempDayOfWeek = (tempDayOfWeek + 1) % 7;
@@ -546,7 +546,7 @@ namespace Talneren.Approval.Bpm
                             var tempIntervals = GetFactualTimeIntervals(tempDate, targetCalendar);
                             if (tempIntervals == null || (tempIntervals.Count != 1 || tempIntervals[0].isWorkingTime))
                             {
-                                changeIteractor = true;
+                                isWorkDayFound = true;
                                 startResolvedDateInterval = tempDate;
                                 activeDayOfWeek = tempDayOfWeek;
                                 startResolvedTimeInterval = new TimeSpan(0, 0, 0);
@@ -808,12 +808,12 @@ namespace Talneren.Approval.Bpm
                                                 // Minutes are rounded before converting to hours, so
                                                 // for example 2 h 29 m 40 s becomes 150 minutes,
                                                 // that is 2.5 h.
-                                                var testStart = Math.Round((targetDayInterval.Item2 - startResolvedTimeInterval).TotalMinutes) / 60;
+                                                var intervalHours = Math.Round((targetDayInterval.Item2 - startResolvedTimeInterval).TotalMinutes) / 60;
 
                                                 // The remaining hours fit before this interval ends,
                                                 // so the due point lies inside it and the method
                                                 // returns.
-                                                if (testStart >= tempDurationDue)
+                                                if (intervalHours >= tempDurationDue)
                                                 {
                                                     workingAmount += tempDurationDue;
                                                     startResolvedTimeInterval = startResolvedTimeInterval.Add(TimeSpan.FromHours(tempDurationDue));
@@ -821,16 +821,16 @@ namespace Talneren.Approval.Bpm
                                                     return ((result - startTime).TotalHours, workingAmount);
                                                 }
 
-                                                workingAmount += testStart;
-                                                tempDurationDue -= testStart;
+                                                workingAmount += intervalHours;
+                                                tempDurationDue -= intervalHours;
                                                 startResolvedTimeInterval = targetDayInterval.Item2;
                                                 isContinue = true;
                                             }
                                             else // Если targetDayInterval - неактивность.
                                             {
-                                                var testStart = Math.Round((targetDayInterval.Item2 - startResolvedTimeInterval).TotalMinutes) / 60;
+                                                var intervalHours = Math.Round((targetDayInterval.Item2 - startResolvedTimeInterval).TotalMinutes) / 60;
 
-                                                resultAmount += testStart;
+                                                resultAmount += intervalHours;
                                                 startResolvedTimeInterval = targetDayInterval.Item2;
                                             }
 
@@ -859,8 +859,8 @@ namespace Talneren.Approval.Bpm
                                             // Это сработает, если время станет между интервалами.
                                             // В этоv случае мы добавляем к результату, разницу между местом начала и окончанием текущего интервала.
 
-                                            var testStart = Math.Round((targetDayInterval.Item1 - startResolvedTimeInterval).TotalMinutes) / 60;
-                                            resultAmount += testStart;
+                                            var intervalHours = Math.Round((targetDayInterval.Item1 - startResolvedTimeInterval).TotalMinutes) / 60;
+                                            resultAmount += intervalHours;
                                             startResolvedTimeInterval = targetDayInterval.Item1;
                                             isContinue = true;
                                             break;
@@ -921,7 +921,7 @@ namespace Talneren.Approval.Bpm
         /// </summary>
         public List<TimeInterval> GetAllDayInterval(IDayInCalendar day)
         {
-            var dayWorkpriods = day.WorkPeriods;
+            var dayWorkPeriods = day.WorkPeriods;
             var result = new List<TimeInterval>();
             
             // A rest weekday is one full non-working interval, even if it has work periods.
@@ -934,11 +934,11 @@ namespace Talneren.Approval.Bpm
                     duration = 24
                 });
             }
-            else if (dayWorkpriods.Count > 0)
+            else if (dayWorkPeriods.Count > 0)
             {
-                dayWorkpriods = dayWorkpriods.OrderBy(w => w.Start).ToList();
+                dayWorkPeriods = dayWorkPeriods.OrderBy(w => w.Start).ToList();
                 
-                foreach (var period in dayWorkpriods)
+                foreach (var period in dayWorkPeriods)
                 {
                     result.Add(new TimeInterval { 
                         isWorkingTime = true,
@@ -951,32 +951,32 @@ namespace Talneren.Approval.Bpm
                 // Проставляем перерывы между рабочими периодами, если они есть.
                 if (result.Count > 1)
                 {
-                    var endCounter = dayWorkpriods.Count() - 1;
+                    var endCounter = dayWorkPeriods.Count() - 1;
                     for (int i = 0; i < endCounter; i++)
                     {
                         result.Add(new TimeInterval {
                             isWorkingTime = false,
-                            start = dayWorkpriods[i].End,
-                            end = dayWorkpriods[i + 1].Start,
-                            duration = (int)(dayWorkpriods[i + 1].Start - dayWorkpriods[i].End).TotalHours
+                            start = dayWorkPeriods[i].End,
+                            end = dayWorkPeriods[i + 1].Start,
+                            duration = (int)(dayWorkPeriods[i + 1].Start - dayWorkPeriods[i].End).TotalHours
                         });
                     }
                 }
                 // Проставляем нерабочее время от начала суток до начала рабочего дня.
-                if ((int)(dayWorkpriods[0].Start - TimeSpan.Zero).TotalHours > 0)
+                if ((int)(dayWorkPeriods[0].Start - TimeSpan.Zero).TotalHours > 0)
                     result.Add(new TimeInterval {
                         isWorkingTime = false,
                         start = new TimeSpan(0, 0, 0),
-                        end = dayWorkpriods[0].Start,
-                        duration = (int)(dayWorkpriods[0].Start - new TimeSpan(0, 0, 0)).TotalHours
+                        end = dayWorkPeriods[0].Start,
+                        duration = (int)(dayWorkPeriods[0].Start - new TimeSpan(0, 0, 0)).TotalHours
                     });
                 // Проставляем нерабочее время между окончанием текущего рабочего дня и окончанием суток.
-                if ((int)(new TimeSpan(23, 59, 59) - dayWorkpriods.Last().End).TotalHours > 0)
+                if ((int)(new TimeSpan(23, 59, 59) - dayWorkPeriods.Last().End).TotalHours > 0)
                     result.Add(new TimeInterval {
                         isWorkingTime = false,
-                        start = dayWorkpriods.Last().End,
+                        start = dayWorkPeriods.Last().End,
                         end = new TimeSpan(23, 59, 59),
-                        duration = (int)((new TimeSpan(23, 59, 59)) - dayWorkpriods.Last().End).TotalHours
+                        duration = (int)((new TimeSpan(23, 59, 59)) - dayWorkPeriods.Last().End).TotalHours
                     });
             }
 

@@ -28,7 +28,7 @@ namespace Talneren.Approval.Bpm
 
             // Gets the distinct contacts of the users linked to groupId in SysUserInRole. Returns
             // an empty list when the group has no members.
-            var hierarchyDepartmentSelect = new Select(_userConnection)
+            var contactsSelect = new Select(_userConnection)
                     .Distinct()
                         .Column("ContactId")
                     .From("SysAdminUnit")
@@ -39,7 +39,7 @@ namespace Talneren.Approval.Bpm
                      as Select;
             using (DBExecutor dbExecutor = _userConnection.EnsureDBConnection())
             {
-                using (IDataReader reader = hierarchyDepartmentSelect.ExecuteReader(dbExecutor))
+                using (IDataReader reader = contactsSelect.ExecuteReader(dbExecutor))
                 {
                     while (reader.Read())
                     {

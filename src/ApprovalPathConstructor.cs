@@ -119,38 +119,38 @@ namespace Talneren.Approval.Bpm {
 			// Any type id not listed here falls back to Sequential.
 			return ElementType.Sequential;
 		}
-		private INode CreateApprovalElement(ApprovalPathDto firstInGroup) {
-			var curContact = new Contact(firstInGroup.ContactId);
-			var curGroup = new Group(firstInGroup.GroupId);
-			var curRole = new Role(firstInGroup.RoleId);
-			// The initiator is always an empty contact at this point.
-			var initiator = new Contact(Guid.Empty);
+		private INode CreateApprovalElement(ApprovalPathDto dto) {
+			var curContact = new Contact(dto.ContactId);
+			var curGroup = new Group(dto.GroupId);
+			var curRole = new Role(dto.RoleId);
+			// The substituted contact is always empty at this point.
+			var substituted = new Contact(Guid.Empty);
 			var element = new ApprovalElement(_userConnection,
-				firstInGroup.Id,
-				firstInGroup.Index,
+				dto.Id,
+				dto.Index,
 				curContact,
-				initiator,
+				substituted,
 				curGroup,
 				curRole,
-				firstInGroup.Duration,
-				firstInGroup.Days,
-				GetStatusByStatusId(firstInGroup.StatusId),
-				GetTypeElementByTypeId(firstInGroup.TypeId),
-				firstInGroup.Title,
-				firstInGroup.IsTemplateRoute,
-				firstInGroup.ActivityCategoryId,
-				firstInGroup.IsProcess,
-				firstInGroup.ProcessUId,
-				firstInGroup.WaitAllBeforeStop,
-				firstInGroup.WaitAllGroupMembers,
-				firstInGroup.Comment,
-				firstInGroup.Cycle,
-				firstInGroup.BlockId,
-				firstInGroup.ElementId
+				dto.Duration,
+				dto.Days,
+				GetStatusByStatusId(dto.StatusId),
+				GetTypeElementByTypeId(dto.TypeId),
+				dto.Title,
+				dto.IsTemplateRoute,
+				dto.ActivityCategoryId,
+				dto.IsProcess,
+				dto.ProcessUId,
+				dto.WaitAllBeforeStop,
+				dto.WaitAllGroupMembers,
+				dto.Comment,
+				dto.Cycle,
+				dto.BlockId,
+				dto.ElementId
 			);
 			// This uses the indexer, so an entry with the same Id is overwritten instead of throwing
 			// on a duplicate.
-			_approvalElements[firstInGroup.Id] = element;
+			_approvalElements[dto.Id] = element;
 			return element;
 		}
 

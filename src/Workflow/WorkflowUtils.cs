@@ -310,8 +310,8 @@ namespace Talneren.Approval.Bpm.Workflow
 		/// <param name="workflow">Объект маршрута <see cref="Workflow"/></param>
 		public void SaveWorkflow(Workflow workflow)
 		{
-			string jsonDecompose = JsonConvert.SerializeObject(workflow);
-			SaveWorkflowByString(jsonDecompose);
+			string config = JsonConvert.SerializeObject(workflow);
+			SaveWorkflowByString(config);
 		}
 
 		/// <summary>
@@ -548,7 +548,7 @@ namespace Talneren.Approval.Bpm.Workflow
 			return esqFilter;
         }
 
-		private bool IsElementExsist(Guid bpmId)
+		private bool IsElementExist(Guid bpmId)
 		{
 			return new Select(_userConnection)
 				.Column("Id")
@@ -576,7 +576,7 @@ namespace Talneren.Approval.Bpm.Workflow
 				{
 					// Rows already present by BpmId are skipped, so converting the same block
 					// twice adds no duplicates.
-					if (IsElementExsist(element.BpmId))
+					if (IsElementExist(element.BpmId))
 						continue;
 						
 					var insert = new Insert(_userConnection)
